@@ -1,6 +1,15 @@
 /* Stand-in for Windows' kernel32.dll off Windows (libkernel32.so beside hubtools.exe). */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <unistd.h>
+
+/* The OS thread id, as user32.c's message queues know the thread. */
+uint32_t GetCurrentThreadId(void) { return (uint32_t)gettid(); }
+
+/* A module already loaded; null: the program itself. */
+void *GetModuleHandle(const char *name) { return dlopen(name, RTLD_LAZY | (name ? RTLD_NOLOAD : 0)); }
 
 typedef struct {
     uint32_t dwLength, dwMemoryLoad;
