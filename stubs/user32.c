@@ -79,18 +79,16 @@ static void mouse_event(Hook *h) {
     XNextEvent(h->dpy, &e);
     if (c->type != GenericEvent || c->extension != h->xi || !XGetEventData(h->dpy, c)) return;
     XIRawEvent *raw = c->data;
-    if ((c->evtype == XI_RawButtonPress || c->evtype == XI_RawButtonRelease) && raw->detail == 1) {
-        Window root, child;
-        int wx, wy;
-        unsigned int keys;
-        MSLLHOOKSTRUCT ms = { { 0, 0 }, 0, 0, (uint32_t)raw->time, 0 };
-        uint32_t msg = c->evtype == XI_RawButtonPress ? WM_LBUTTONDOWN : WM_LBUTTONUP;
-        XQueryPointer(h->dpy, DefaultRootWindow(h->dpy), &root, &child, &ms.pt.x, &ms.pt.y, &wx, &wy, &keys);
-        XFreeEventData(h->dpy, c);
-        h->proc(0, msg, (intptr_t)&ms);
-        return;
-    }
+    int left = (c->evtype == XI_RawButtonPress || c->evtype == XI_RawButtonRelease) && raw->detail == 1;
+    MSLLHOOKSTRUCT ms = { { 0, 0 }, 0, 0, (uint32_t)raw->time, 0 };
+    uint32_t msg = c->evtype == XI_RawButtonPress ? WM_LBUTTONDOWN : WM_LBUTTONUP;
     XFreeEventData(h->dpy, c);
+    if (!left) return;
+    Window root, child;
+    int wx, wy;
+    unsigned int keys;
+    XQueryPointer(h->dpy, DefaultRootWindow(h->dpy), &root, &child, &ms.pt.x, &ms.pt.y, &wx, &wy, &keys);
+    h->proc(0, msg, (intptr_t)&ms);
 }
 
 typedef struct Queue { pid_t tid; int fd[2]; struct Queue *next; } Queue;
