@@ -85,15 +85,14 @@ static class HubTools {
             if (PdhGetFormattedCounterArray(pdhGpu, PDH_DOUBLE | PDH_NOCAP100, ref buf, out n, mem) != 0) return 0;
             // Each PDH_FMT_COUNTERVALUE_ITEM_W is a name pointer followed by an 8-byte-aligned
             // PDH_FMT_COUNTERVALUE (4-byte status, padding, 8-byte double). On 64-bit that is 8 +
-            // 16 = 24 bytes; on 32-bit it is 4 + 4 padding + 8 = 16.
-            int item = IntPtr.Size == 8 ? 24 : 16; // PDH_FMT_COUNTERVALUE_ITEM_W
+            // 16 = 24 bytes; on 32-bit it is 4 + 4 padding + 16 = 24 too.
+            int item = 24; // PDH_FMT_COUNTERVALUE_ITEM_W
             for (int i = 0; i < (int)n; i++) {
                 IntPtr p = mem + i * item;
                 string name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p)) ?? "";
-                // The status sits right after the name pointer. On 32-bit it fills the 4 padding
-                // bytes, and the double always starts at off + 8, so the same offsets work on both
-                // pointer sizes.
-                int off = IntPtr.Size; // struct: name ptr, pad to 8, then data
+                // The status sits at offset 8 on both pointer sizes (on 32-bit after the 4 padding
+                // bytes), and the double at off + 8.
+                int off = 8; // struct: name ptr, pad to 8, then data
                 uint status = (uint)Marshal.ReadInt32(p, off);
                 // Status 0 and 1 are the two "valid data" codes. Any other status means the
                 // instance has no usable value this round and is skipped rather than counted as

@@ -17,7 +17,8 @@
 #define PDH_INVALID_DATA 0xC0000BC6u
 #define PDH_MORE_DATA 0x800007D2u
 
-typedef struct { uint32_t status; double value; } PDH_FMT_COUNTERVALUE;
+/* Windows aligns the double to 8 bytes in 32-bit processes too: 16 bytes, and 24 an item. */
+typedef struct { uint32_t status; double value __attribute__((aligned(8))); } PDH_FMT_COUNTERVALUE;
 typedef struct { uint16_t *name; PDH_FMT_COUNTERVALUE value; } PDH_FMT_COUNTERVALUE_ITEM_W;
 
 typedef struct { char name[256]; double value; } Instance;

@@ -12,12 +12,14 @@ sealed class Hub : IDisposable {
     public readonly string Home = Directory.CreateTempSubdirectory("hubtools-").FullName;
     // null removes a variable that the machine may have set.
     public readonly Dictionary<string, string> Env = new() { ["MEDIA_SESSION"] = null, ["GPU_ENGINES"] = null, ["XDG_DATA_HOME"] = null };
+    // true: the 32-bit Mono that .ci/run unpacks runs the copy of hubtools.exe beside 32-bit stand-ins.
+    public bool X86;
     public Process Process;
     BlockingCollection<string> lines;
 
     public void Start(params string[] args) {
-        var psi = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Exe);
+        var psi = new ProcessStartInfo(X86 ? "/opt/mono32/usr/bin/mono-sgen" : "mono") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        psi.ArgumentList.Add(X86 ? Path.Combine(Path.GetDirectoryName(Exe), "x86", "hubtools.exe") : Exe);
         foreach (string a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = Home;
         psi.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Home, "machine");

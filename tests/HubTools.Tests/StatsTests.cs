@@ -52,6 +52,14 @@ public class StatsTests {
         hub.Send("stats 0");
         Assert.Null(hub.Next(3));
 
+        // A 32-bit helper reads the same counter items.
+        Engines(engines, $"pid_42_{Adapter}0_engtype_3D 30\npid_43_{Adapter}0_engtype_3D 25\n");
+        using var x86 = new Hub { X86 = true };
+        x86.Env["GPU_ENGINES"] = engines;
+        x86.Start("monitor", Environment.ProcessId.ToString());
+        x86.Send("stats 1");
+        Assert.Equal(55, S(x86).GetProperty("gpu").GetDouble());
+
         using var noGpu = new Hub();
         noGpu.Start("monitor", Environment.ProcessId.ToString());
         noGpu.Send("stats 1");
