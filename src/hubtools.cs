@@ -231,20 +231,22 @@ static class HubTools {
             string art = "-";
             try {
                 if (p.Thumbnail != null) {
-                    var rs = Wait(p.Thumbnail.OpenReadAsync());
-                    ulong size = rs.Size;
-                    // Thumbnails of 4 MiB or more, or of size zero, are skipped and reported as
-                    // "-".
-                    if (size > 0 && size < 4 * 1024 * 1024) {
-                        var reader = new DataReader(rs);
-                        Wait(reader.LoadAsync((uint)size));
-                        byte[] buf = new byte[size];
-                        reader.ReadBytes(buf);
-                        string ct = rs.ContentType;
-                        // If no image content type is given, the first two bytes 0x89 0x50 mark
-                        // PNG. Anything else is labelled JPEG.
-                        if (string.IsNullOrEmpty(ct) || !ct.StartsWith("image/")) ct = (buf.Length > 3 && buf[0] == 0x89 && buf[1] == 0x50) ? "image/png" : "image/jpeg";
-                        art = "data:" + ct + ";base64," + Convert.ToBase64String(buf);
+                    using (var rs = Wait(p.Thumbnail.OpenReadAsync())) {
+                        ulong size = rs.Size;
+                        // Thumbnails of 4 MiB or more, or of size zero, are skipped and reported as
+                        // "-".
+                        if (size > 0 && size < 4 * 1024 * 1024) {
+                            using (var reader = new DataReader(rs)) {
+                                Wait(reader.LoadAsync((uint)size));
+                                byte[] buf = new byte[size];
+                                reader.ReadBytes(buf);
+                                string ct = rs.ContentType;
+                                // If no image content type is given, the first two bytes 0x89 0x50 mark
+                                // PNG. Anything else is labelled JPEG.
+                                if (string.IsNullOrEmpty(ct) || !ct.StartsWith("image/")) ct = (buf.Length > 3 && buf[0] == 0x89 && buf[1] == 0x50) ? "image/png" : "image/jpeg";
+                                art = "data:" + ct + ";base64," + Convert.ToBase64String(buf);
+                            }
+                        }
                     }
                 }
             } catch { art = "-"; }

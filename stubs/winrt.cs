@@ -43,17 +43,20 @@ namespace Windows.Storage.Streams {
         }
     }
 
-    public sealed class RandomAccessStreamWithContentType {
+    // Both close as IDisposable, as WinRT's IClosable is seen from .NET; in memory there is nothing to release.
+    public sealed class RandomAccessStreamWithContentType : IDisposable {
         internal readonly byte[] Data;
         internal RandomAccessStreamWithContentType(byte[] data, string contentType) { Data = data; ContentType = contentType; }
         public ulong Size { get { return (ulong)Data.Length; } }
         public string ContentType { get; private set; }
+        public void Dispose() { }
     }
 
-    public sealed class DataReader {
+    public sealed class DataReader : IDisposable {
         readonly RandomAccessStreamWithContentType stream;
         int loaded, read;
         public DataReader(RandomAccessStreamWithContentType stream) { this.stream = stream; }
+        public void Dispose() { }
         public IAsyncOperation<uint> LoadAsync(uint count) {
             uint n = (uint)Math.Min(count, stream.Data.Length - loaded);
             loaded += (int)n;
