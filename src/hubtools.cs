@@ -448,6 +448,11 @@ static class HubTools {
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct RBINFO { public int cbSize; public long size; public long items; }
+    // A 32-bit shell32 packs SHQUERYRBINFO to 1 byte: 20 bytes, the size at offset 4.
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    struct RBINFO32 { public int cbSize; public long size; public long items; }
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    static extern int SHQueryRecycleBin(string root, ref RBINFO32 info);
 
     static int Recycle(string what) {
         if (what == "empty") {
@@ -458,7 +463,9 @@ static class HubTools {
             return 0;
         }
         var info = new RBINFO(); info.cbSize = Marshal.SizeOf(typeof(RBINFO));
-        int rc = SHQueryRecycleBin(null, ref info);
+        var info32 = new RBINFO32(); info32.cbSize = Marshal.SizeOf(typeof(RBINFO32));
+        int rc = IntPtr.Size == 4 ? SHQueryRecycleBin(null, ref info32) : SHQueryRecycleBin(null, ref info);
+        if (IntPtr.Size == 4) { info.size = info32.size; info.items = info32.items; }
         Say(rc == 0 ? "ok:" + info.items.ToString(IC) + ":" + info.size.ToString(IC) : "error:" + rc.ToString("X"));
         return 0;
     }
