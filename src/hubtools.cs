@@ -395,10 +395,10 @@ static class HubTools {
         foreach (string part in (spec ?? "").Split(';')) {
             string[] f = part.Split(':');
             if (f.Length != 5) continue;
-            int x, y, wd, hh;
-            if (!int.TryParse(f[1], out x) || !int.TryParse(f[2], out y) || !int.TryParse(f[3], out wd) || !int.TryParse(f[4], out hh)) continue;
-            if (wd <= 0 || hh <= 0) continue;
-            list.Add(new Hit { id = f[0], x = x, y = y, w = wd, h = hh });
+            int x, y, w, h;
+            if (!int.TryParse(f[1], out x) || !int.TryParse(f[2], out y) || !int.TryParse(f[3], out w) || !int.TryParse(f[4], out h)) continue;
+            if (w <= 0 || h <= 0) continue;
+            list.Add(new Hit { id = f[0], x = x, y = y, w = w, h = h });
             if (list.Count >= 24) break;
         }
         hits = list.ToArray();
