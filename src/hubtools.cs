@@ -430,7 +430,7 @@ static class HubTools {
             string arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
             if (cmd == "stats") statsOn = (arg == "1");
             else if (cmd == "media") { mediaOn = (arg == "1"); mediaPoke = true; }
-            else if (cmd == "ctl") { string a = arg; ThreadPool.QueueUserWorkItem(delegate { Control(a); }); }
+            else if (cmd == "ctl") ThreadPool.QueueUserWorkItem(delegate { Control(arg); });
             else if (cmd == "hits") SetHits(arg);
             else if (cmd == "refresh") { lastState = null; lastKey = null; mediaPoke = true; }
         }
